@@ -88,12 +88,13 @@ namespace BepInEx.Configuration
         // The file's value where it holds the key, else the default, which is then written into the file.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            var id = section + "\n" + key;
             _bound.Add(new[] { section, key, description });
-            if (_values.TryGetValue(section + "\n" + key, out var text))
+            if (_values.TryGetValue(id, out var text))
             {
                 return new ConfigEntry<T> { Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) };
             }
-            _values[section + "\n" + key] = defaultValue is bool b ? (b ? "true" : "false") : Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
+            _values[id] = defaultValue is bool b ? (b ? "true" : "false") : Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
             Save();
             return new ConfigEntry<T> { Value = defaultValue };
         }
