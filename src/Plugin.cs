@@ -72,10 +72,10 @@ namespace MoonsListTidy
             try
             {
                 // WeatherRegistry's map screen weather, when that mod is installed.
-                var swr = QuietTypes.Find("WeatherRegistry.Patches.SetMapScreenInfoToCurrentLevelPatch");
+                var mapScreenPatch = QuietTypes.Find("WeatherRegistry.Patches.SetMapScreenInfoToCurrentLevelPatch");
                 // The type exists only when WeatherRegistry is loaded. Otherwise nothing is
                 // patched.
-                var mi = swr == null ? null : AccessTools.Method(swr, "GetDisplayWeatherString");
+                var mi = mapScreenPatch == null ? null : AccessTools.Method(mapScreenPatch, "GetDisplayWeatherString");
                 if (mi != null)
                 {
                     h.Patch(mi, postfix: new HarmonyMethod(typeof(Plugin), nameof(MapScreenPostfix)));
